@@ -1,0 +1,16 @@
+#pragma warning disable 1591
+
+namespace PowerCompass.Droid {
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute ("Xamarin.Android.Build.Tasks", "13.2.1.111")]
+	public partial class Resource {
+		/// <summary>
+		/// Static constructor runs once before first use of any Resource member.
+		/// </summary>
+		static Resource()
+		{
+					// Refreshes resource identifier values before app code reads them.
+					global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+		}
+		}
+}
+#pragma warning restore 1591
