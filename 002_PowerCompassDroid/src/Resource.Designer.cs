@@ -13,5 +13,16 @@ namespace PowerCompass.Droid {
             private Color() {
             }
         }
+        
+        public partial class Style {
+            
+            static Style() {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+
+            private Style() {
+            }
+        }
     }
 }
+#pragma warning restore 1591

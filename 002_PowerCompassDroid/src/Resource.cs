@@ -1,7 +1,6 @@
 #pragma warning disable 1591
 
 namespace PowerCompass.Droid {
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute ("Xamarin.Android.Build.Tasks", "13.2.1.111")]
 	public partial class Resource {
 		/// <summary>
 		/// Static constructor runs once before first use of any Resource member.

@@ -306,8 +306,8 @@ namespace PowerCompass.Helpers
                 lon %= 60;
                 return string.Format(
                                     "{0}° {1}' {2}\" {3}, {4}° {5}' {6}\" {7}",
-                                    Math.Abs(deg), min, lat, deg >= 0 ? "N" : "S",
-                                    Math.Abs(deg1), min1, lon, deg1 >= 0 ? "E" : "W");
+                                    Math.Abs(deg), min, lat, latitude >= 0 ? "N" : "S",
+                                    Math.Abs(deg1), min1, lon, longitude >= 0 ? "E" : "W");
             }
             catch (Exception ex) { CatchError(ex, "DecimalToDMS"); }
             return latitude.ToString() + "," + longitude.ToString();
@@ -323,7 +323,7 @@ namespace PowerCompass.Helpers
                 int deg1 = (int)Math.Round(longitude * 3600) / 3600;
                 double min1 = (Math.Abs(longitude) - Math.Abs(deg1)) * 60;
 
-                return string.Format("{0}° {1} {2}, {3}° {4} {5}", Math.Abs(deg), ToDecimalPoint(min, 3).ToString(), deg >= 0 ? "N" : "S", Math.Abs(deg1), ToDecimalPoint(min1, 3), deg1 >= 0 ? "E" : "W");
+                return string.Format("{0}° {1} {2}, {3}° {4} {5}", Math.Abs(deg), ToDecimalPoint(min, 3).ToString(), latitude >= 0 ? "N" : "S", Math.Abs(deg1), ToDecimalPoint(min1, 3), longitude >= 0 ? "E" : "W");
 
             }
             catch (Exception ex) { CatchError(ex, "DecimalToDDM"); }

@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Xamarin.Forms.Maps;
 using Xamarin.Forms.Xaml;
 
 namespace PowerCompass.Pages
@@ -203,5 +204,27 @@ namespace PowerCompass.Pages
         }
 
         #endregion
+
+        /// <summary>
+        /// Callers cannot await this; control returns to them at the first await.
+        /// </summary>
+        private async void UpdatePageCount()
+        {
+            await commFns.SetPageCountAsync();
+        }
+
+        private static DataTemplate CreatePinTemplate()
+        {
+            // Each bound item needs Position, Address and Description properties; the map creates
+            // a fresh Pin per item.
+            return new DataTemplate(() =>
+            {
+                var pin = new Pin();
+                pin.SetBinding(Pin.PositionProperty, "Position");
+                pin.SetBinding(Pin.AddressProperty, "Address");
+                pin.SetBinding(Pin.LabelProperty, "Description");
+                return pin;
+            });
+        }
     }
 }

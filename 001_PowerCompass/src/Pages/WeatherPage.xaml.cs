@@ -1,6 +1,9 @@
+using Newtonsoft.Json.Linq;
+using Plugin.Geolocator.Abstractions;
 using PowerCompass.Helpers;
 using PowerCompass.ViewModel;
 using System;
+using System.Net.Http;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -96,5 +99,10 @@ namespace PowerCompass.Pages
             }
         }
         #endregion
+
+        /// <summary>
+        /// Cannot be awaited; SetPageCountAsync catches and reports its own errors.
+        /// </summary>
+        async void hz() { await commFns.SetPageCountAsync(); }
     }
 }

@@ -11,6 +11,7 @@ using PowerCompass.Helpers;
 using PowerCompass.Pages;
 using Color = Xamarin.Forms.Color;
 using Map = Xamarin.Forms.Maps.Map;
+using Utils = PowerCompass.Helpers.Utils;
 using Xamarin.Forms.Internals;
 
 namespace PowerCompass.ViewModel
