@@ -41,6 +41,7 @@ namespace Android.App
         readonly List<Action<bool>> prompts = new List<Action<bool>>();
         readonly List<string> promptTexts = new List<string>();
         readonly List<string> did = new List<string>();
+        readonly int idleWorkers;
         int operations, deviceWaits;
         Activity activity;
         Application app;
@@ -61,6 +62,8 @@ namespace Android.App
             }
             Current = this;
             loop = new Loop(this);
+            ThreadPool.SetMinThreads(8, 8);
+            idleWorkers = BusyWorkers();
             string manifestPath = Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml");
             XNamespace android = "http://schemas.android.com/apk/res/android";
             manifest = new HashSet<string>(XDocument.Load(manifestPath).Descendants("uses-permission").Select(e => (string)e.Attribute(android + "name")));
@@ -160,11 +163,11 @@ namespace Android.App
                     }
                 }
             }
-            foreach (string line in did)
+            lock (did)
             {
-                text.AppendLine("phone: " + line);
+                did.ForEach(line => text.AppendLine("phone: " + line));
+                did.Clear();
             }
-            did.Clear();
             foreach (var alert in alerts)
             {
                 text.AppendLine("alert: " + alert.Title + ": " + alert.Message + "  [" + alert.Accept + "]" + (alert.Cancel == null ? "" : "  [" + alert.Cancel + "]"));
@@ -257,6 +260,9 @@ namespace Android.App
         internal void End(string why)
         {
             Ended = true;
+            alerts.Clear();
+            prompts.Clear();
+            promptTexts.Clear();
             Did(why);
         }
 
@@ -298,7 +304,7 @@ namespace Android.App
                     OnMain(action);
                     quiet = DateTime.UtcNow;
                 }
-                else if (operations <= alerts.Count + prompts.Count + deviceWaits && DateTime.UtcNow - quiet > TimeSpan.FromMilliseconds(40))
+                else if (operations <= alerts.Count + prompts.Count + deviceWaits && BusyWorkers() <= idleWorkers && DateTime.UtcNow - quiet > TimeSpan.FromMilliseconds(20))
                 {
                     return;
                 }
@@ -307,6 +313,14 @@ namespace Android.App
                     signal.WaitOne(5);
                 }
             }
+        }
+
+        /// <summary>Background work queued or running, which may still post to the main loop.</summary>
+        static int BusyWorkers()
+        {
+            ThreadPool.GetMaxThreads(out int max, out int _);
+            ThreadPool.GetAvailableThreads(out int available, out int _);
+            return max - available + Convert.ToInt32(typeof(ThreadPool).GetProperty("PendingWorkItemCount")?.GetValue(null) ?? 0L);
         }
 
         void Tap(string text)
