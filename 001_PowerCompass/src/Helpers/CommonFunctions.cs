@@ -198,11 +198,11 @@ namespace PowerCompass.Helpers
                 {
                     return Color.Green;
                 }
-                else if (Strength > 0.5 && Strength <= 0.8)
+                else if (Strength > 0.5 && Strength <= 0.8f)
                 {
                     return Color.Orange;
                 }
-                else if (Strength > 0.8 && Strength <= 1.0)
+                else if (Strength > 0.8f && Strength <= 1.0)
                 {
                     return Color.DarkOrange;
                 }
