@@ -153,7 +153,7 @@ namespace Android.App
             Page page = CurrentPage;
             if (page != null && !Ended)
             {
-                text.AppendLine("== " + (string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title) + " ==");
+                text.AppendLine("== " + (string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title) + " ==  (background " + page.BackgroundColor.ToHex() + ")");
                 foreach (var element in Visible(page))
                 {
                     string line = Draw(element);
