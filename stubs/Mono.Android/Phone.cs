@@ -37,8 +37,7 @@ namespace Android.App
         readonly HashSet<string> manifest;
         readonly Dictionary<string, bool> answers = new Dictionary<string, bool>();
         readonly List<AlertArguments> alerts = new List<AlertArguments>();
-        readonly List<Action<bool>> prompts = new List<Action<bool>>();
-        readonly List<string> promptTexts = new List<string>();
+        readonly List<(string Text, Action<bool> Answer)> prompts = new List<(string Text, Action<bool> Answer)>();
         readonly List<string> did = new List<string>();
         readonly int idleWorkers;
         int operations, deviceWaits;
@@ -47,7 +46,6 @@ namespace Android.App
 
         public bool Ended { get; private set; }
         public Location LastFix { get; private set; }
-        public Activity Activity => activity;
         public event Action<double> Heading;
         public event Action<float, float, float> Field;
         public event Action<Location> Fix;
@@ -171,9 +169,9 @@ namespace Android.App
             {
                 text.AppendLine("alert: " + alert.Title + ": " + alert.Message + "  [" + alert.Accept + "]" + (alert.Cancel == null ? "" : "  [" + alert.Cancel + "]"));
             }
-            foreach (string prompt in promptTexts)
+            foreach (var prompt in prompts)
             {
-                text.AppendLine("prompt: " + prompt + "  [Allow]  [Deny]");
+                text.AppendLine("prompt: " + prompt.Text + "  [Allow]  [Deny]");
             }
             return text.ToString().TrimEnd();
         }
@@ -221,15 +219,14 @@ namespace Android.App
                 Post(answer);
                 return;
             }
-            promptTexts.Add("Allow PowerCompass to use " + string.Join(", ", ask.Select(p => p.Substring(p.LastIndexOf('.') + 1))) + "?");
-            prompts.Add(allow =>
+            prompts.Add(("Allow PowerCompass to use " + string.Join(", ", ask.Select(p => p.Substring(p.LastIndexOf('.') + 1))) + "?", allow =>
             {
                 foreach (string p in ask)
                 {
                     answers[p] = allow;
                 }
                 answer();
-            });
+            }));
         }
 
         internal void Load(Application application)
@@ -261,7 +258,6 @@ namespace Android.App
             Ended = true;
             alerts.Clear();
             prompts.Clear();
-            promptTexts.Clear();
             Did(why);
         }
 
@@ -336,8 +332,7 @@ namespace Android.App
                 {
                     var prompt = prompts[0];
                     prompts.RemoveAt(0);
-                    promptTexts.RemoveAt(0);
-                    prompt(text == "Allow");
+                    prompt.Answer(text == "Allow");
                 }
                 else
                 {
