@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using PowerCompass.Helpers;
 using PowerCompass.Pages;
@@ -97,6 +98,21 @@ namespace PowerCompass.Tests
         public void ShareSendsTheMapsLinkOfTheFix()
         {
             Assert.Contains("phone: share sheet: Power Compass App: https://www.google.com/maps/place/51.5007,-0.1246", Start.Compass().Do("tap Share"));
+
+            // A phone set to a language that writes a decimal comma.
+            var commaCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            commaCulture.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.DefaultThreadCurrentCulture = commaCulture;
+            try
+            {
+                var phone = Start.Compass();
+                Assert.Contains("51.5007\n-0.1246\n", phone.Screen());
+                Assert.Contains("https://www.google.com/maps/place/51.5007,-0.1246", phone.Do("tap Share"));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
         }
 
         [Fact]

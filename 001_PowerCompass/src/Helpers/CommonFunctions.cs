@@ -3,6 +3,7 @@ using Plugin.Geolocator.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
@@ -156,12 +157,12 @@ namespace PowerCompass.Helpers
             return position;
         }
 
-        public void SaveLocalSecureData(string strKey, string strValue)
+        public async void SaveLocalSecureData(string strKey, string strValue)
         {
             try
             {
                 // Null is stored as empty text, which is also what a missing key reads as.
-                SecureStorage.SetAsync(strKey, strValue == null ? string.Empty : strValue);
+                await SecureStorage.SetAsync(strKey, strValue == null ? string.Empty : strValue);
             }
             catch (Exception ex)
             {
@@ -278,9 +279,9 @@ namespace PowerCompass.Helpers
                 {
                     LatLngUTMConverter converter = new LatLngUTMConverter("");
                     LatLngUTMConverter.UTMResult result = converter.ConvertLatLngToUtm(latitude, longitude);
-                    return result.ZoneNumber.ToString() + result.ZoneLetter + " " + ToDecimalPoint(result.Easting, 2).ToString() + "," + ToDecimalPoint(result.Northing, 2).ToString();
+                    return result.ZoneNumber.ToString() + result.ZoneLetter + " " + ToDecimalPoint(result.Easting, 2).ToString(CultureInfo.InvariantCulture) + "," + ToDecimalPoint(result.Northing, 2).ToString(CultureInfo.InvariantCulture);
                 }
-                return ToDecimalPoint(latitude, 6).ToString() + "," + ToDecimalPoint(longitude, 6).ToString();
+                return ToDecimalPoint(latitude, 6).ToString(CultureInfo.InvariantCulture) + "," + ToDecimalPoint(longitude, 6).ToString(CultureInfo.InvariantCulture);
             }
             catch (Exception ex) { CatchError(ex, "ChangeCoordinateFormat"); }
             return latitude.ToString() + "," + longitude.ToString();
@@ -323,7 +324,7 @@ namespace PowerCompass.Helpers
                 int deg1 = (int)Math.Round(longitude * 3600) / 3600;
                 double min1 = (Math.Abs(longitude) - Math.Abs(deg1)) * 60;
 
-                return string.Format("{0}° {1} {2}, {3}° {4} {5}", Math.Abs(deg), ToDecimalPoint(min, 3).ToString(), latitude >= 0 ? "N" : "S", Math.Abs(deg1), ToDecimalPoint(min1, 3), longitude >= 0 ? "E" : "W");
+                return string.Format(CultureInfo.InvariantCulture, "{0}° {1} {2}, {3}° {4} {5}", Math.Abs(deg), ToDecimalPoint(min, 3), latitude >= 0 ? "N" : "S", Math.Abs(deg1), ToDecimalPoint(min1, 3), longitude >= 0 ? "E" : "W");
 
             }
             catch (Exception ex) { CatchError(ex, "DecimalToDDM"); }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using MvvmHelpers;
@@ -510,16 +511,15 @@ namespace PowerCompass.ViewModel
                         LongitudeDisplay = coordinates[1].Trim();
                         // The geocoder, the pin and the share link read these raw strings back, so
                         // they must be set before the background task below starts.
-                        Latitude = position.Latitude.ToString();
-                        Longitude = position.Longitude.ToString();
+                        Latitude = position.Latitude.ToString(CultureInfo.InvariantCulture);
+                        Longitude = position.Longitude.ToString(CultureInfo.InvariantCulture);
                         Altitude = commFns.GetMetricUnit(position.Altitude).ToString();
                         Speed = commFns.GetSpeedData(Math.Round(position.Speed, MidpointRounding.AwayFromZero)).ToString();
                         Accuracy = commFns.GetMetricUnit(position.Accuracy).ToString();
-                        // AddPin does not wait for the address lookup, so the pin carries whatever
-                        // GeoCodeAddress holds when its main-thread block runs.
-                        var _ = Task.Run(() =>
+                        // AddPin waits for the address lookup, so the pin carries this fix's address.
+                        var _ = Task.Run(async () =>
                         {
-                            GetGeoCodeAddressAsync();
+                            await GetGeoCodeAddressAsync();
                             AddPin();
                         });
                         // The coordinate format setting is read again on every update.
@@ -586,14 +586,14 @@ namespace PowerCompass.ViewModel
                     var coordinates = commFns.ChangeCoordinateFormat(position.Latitude, position.Longitude)?.Split(',');
                     LatitudeDisplay = coordinates[0].Trim();
                     LongitudeDisplay = coordinates[1].Trim();
-                    Latitude = position.Latitude.ToString();
-                    Longitude = position.Longitude.ToString();
+                    Latitude = position.Latitude.ToString(CultureInfo.InvariantCulture);
+                    Longitude = position.Longitude.ToString(CultureInfo.InvariantCulture);
                     Altitude = commFns.GetMetricUnit(position.Altitude).ToString();
                     Speed = commFns.GetSpeedData(Math.Round(position.Speed, MidpointRounding.AwayFromZero)).ToString();
                     Accuracy = commFns.GetMetricUnit(position.Accuracy).ToString();
-                    var _ = Task.Run(() =>
+                    var _ = Task.Run(async () =>
                     {
-                        GetGeoCodeAddressAsync();
+                        await GetGeoCodeAddressAsync();
                         AddPin();
                     });
                     // The coordinate format setting is read again on every update.
@@ -603,7 +603,7 @@ namespace PowerCompass.ViewModel
                     // from GetPositionAsync pins the location without moving the map.
                     myMap.MoveToRegion(
                         MapSpan.FromCenterAndRadius(
-                            new Xamarin.Forms.Maps.Position(Convert.ToDouble(Latitude ?? "0"), Convert.ToDouble(Longitude ?? "0")),
+                            new Xamarin.Forms.Maps.Position(Convert.ToDouble(Latitude ?? "0", CultureInfo.InvariantCulture), Convert.ToDouble(Longitude ?? "0", CultureInfo.InvariantCulture)),
                                 Distance.FromMiles(0.25)));
                 });
             }
@@ -621,7 +621,7 @@ namespace PowerCompass.ViewModel
         }
 
 
-        async void GetGeoCodeAddressAsync()
+        async Task GetGeoCodeAddressAsync()
         {
 
             try
@@ -629,8 +629,8 @@ namespace PowerCompass.ViewModel
                 IsGPSEnabled = CrossGeolocator.Current.IsGeolocationEnabled;
                 // If parsing fails the value stays 0, and the lookup then runs for that
                 // coordinate.
-                double.TryParse(Latitude, out double latitude);
-                double.TryParse(Longitude, out double longitude);
+                double.TryParse(Latitude, NumberStyles.Float, CultureInfo.InvariantCulture, out double latitude);
+                double.TryParse(Longitude, NumberStyles.Float, CultureInfo.InvariantCulture, out double longitude);
 
                 var placemarks = await Xamarin.Essentials.Geocoding.GetPlacemarksAsync(latitude, longitude);
                 string Address = string.Empty;
@@ -677,7 +677,7 @@ namespace PowerCompass.ViewModel
                     // Clearing first keeps a single pin on the map.
                     myMap.Pins.Clear();
                     // A null coordinate falls back to 0.
-                    var position = new Xamarin.Forms.Maps.Position(Convert.ToDouble(Latitude ?? "0"), Convert.ToDouble(Longitude ?? "0"));
+                    var position = new Xamarin.Forms.Maps.Position(Convert.ToDouble(Latitude ?? "0", CultureInfo.InvariantCulture), Convert.ToDouble(Longitude ?? "0", CultureInfo.InvariantCulture));
                     var pin = new Pin { Label = "You", Position = position, Address = GeoCodeAddress, Type = PinType.Place };
                     myMap.Pins.Add(pin);
                 });
