@@ -66,11 +66,11 @@ namespace PowerCompass.Helpers
             return 0;
         }
 
-        public double KiloMeterToMiles(double? meterValue)
+        public double KiloMeterToMiles(double? kiloMeterValue)
         {
             try
             {
-                double dblData = ToDecimalPoint(meterValue.GetValueOrDefault(), 2) * 0.62137;
+                double dblData = ToDecimalPoint(kiloMeterValue.GetValueOrDefault(), 2) * 0.62137;
                 return Math.Round(dblData, 2);
             }
             catch (Exception ex) { CatchError(ex, "KiloMeterToMiles"); }

@@ -103,6 +103,6 @@ namespace PowerCompass.Pages
         /// <summary>
         /// Cannot be awaited; SetPageCountAsync catches and reports its own errors.
         /// </summary>
-        async void hz() { await commFns.SetPageCountAsync(); }
+        async void UpdatePageCount() { await commFns.SetPageCountAsync(); }
     }
 }

@@ -171,12 +171,12 @@ namespace PowerCompass.ViewModel
             set => SetProperty(ref trueHeadingDirection, value);
         }
 
-        double magnaticHeading;
+        double magneticHeading;
 
-        public double MagnaticHeading
+        public double MagneticHeading
         {
-            get => magnaticHeading;
-            set => SetProperty(ref magnaticHeading, value);
+            get => magneticHeading;
+            set => SetProperty(ref magneticHeading, value);
         }
 
         string geoCodeAddress;
@@ -411,7 +411,7 @@ namespace PowerCompass.ViewModel
                 // Heading 90 gives 270 and heading 0 gives 360 rather than 0, so this value runs
                 // opposite to the reading.
                 InverseHeading = 360 - e.Reading.HeadingMagneticNorth;
-                MagnaticHeading = e.Reading.HeadingMagneticNorth;
+                MagneticHeading = e.Reading.HeadingMagneticNorth;
                 // Banker's rounding: 44.5 shows "44°" and 45.5 shows "46°". Readings above 359.5
                 // show "360°".
                 HeadingDisplay = Math.Round(e.Reading.HeadingMagneticNorth, MidpointRounding.ToEven).ToString() + "°";
@@ -480,13 +480,13 @@ namespace PowerCompass.ViewModel
                 var data = e.Reading;
                 // This is the length of the field vector in microteslas. For example, X=30, Y=0,
                 // Z=40 gives 50.
-                double temp3 = Math.Sqrt(data.MagneticField.X * data.MagneticField.X
+                double fieldStrength = Math.Sqrt(data.MagneticField.X * data.MagneticField.X
                                 + data.MagneticField.Y * data.MagneticField.Y
                                 + data.MagneticField.Z * data.MagneticField.Z); ;
-                MagneticStrength = Math.Round(temp3).ToString() + " μT";
+                MagneticStrength = Math.Round(fieldStrength).ToString() + " μT";
                 // The field strength is divided by 100, so 50 μT gives 0.5. Nothing caps it, so
                 // fields above 100 μT give values above 1.0.
-                MagneticStrengthPercentile = (float)temp3 / 100.0f;
+                MagneticStrengthPercentile = (float)fieldStrength / 100.0f;
                 MagneticStrengthColor = commFns.GetMagneticStrengthColor(MagneticStrengthPercentile);
             }
             catch (Exception ex)
