@@ -27,7 +27,7 @@ namespace PowerCompass
 
             // The consent screen opens unless the stored value is exactly "true". The read is
             // awaited synchronously because MainPage must be set before the constructor returns.
-            if (commFns.GetLocalSecureDataAsync("Userconsent").Result.ToString() == "true")
+            if (commFns.GetLocalSecureDataAsync("Userconsent").Result == "true")
                 MainPage = new NavigationPage(new CompassPage());
             else
                 MainPage = new NavigationPage(new UserConsent());

@@ -22,7 +22,7 @@ namespace PowerCompass.Helpers
             {
                 // An unset setting reads as empty and gives kph. "imperial" or "mph" in any letter
                 // case gives mph.
-                string strMetricType = GetLocalSecureDataAsync("SpeedMetric").Result.ToString();
+                string strMetricType = GetLocalSecureDataAsync("SpeedMetric").Result;
                 // Input is metres per second: 10 m/s gives 36 kph, then 22.37 mph.
                 double dblKm = MeterToKiloMeterPH(meterValue);
                 if (strMetricType.Length > 0 && (strMetricType.ToLower() == "imperial" || strMetricType.ToLower() == "mph"))
@@ -40,7 +40,7 @@ namespace PowerCompass.Helpers
         {
             try
             {
-                string strMetricType = GetLocalSecureDataAsync("SpeedMetric").Result.ToString();
+                string strMetricType = GetLocalSecureDataAsync("SpeedMetric").Result;
                 if (strMetricType.Length > 0 && (strMetricType.ToLower() == "imperial" || strMetricType.ToLower() == "mph"))
                 {
                     // Rounds to 0.1 ft, then to whole feet: 100 m gives 328.08, then 328.1, then
@@ -149,11 +149,6 @@ namespace PowerCompass.Helpers
             }
             catch (Exception ex) { CatchError(ex, "GetCurrentGeoLocation"); }
 
-            if (position == null)
-            {
-                return null;
-            }
-
             return position;
         }
 
@@ -185,7 +180,7 @@ namespace PowerCompass.Helpers
             catch (Exception ex)
             {
                 CatchError(ex, "ExtractDeclinationDetails");
-                return Preferences.Get(strKey, string.Empty); ;
+                return Preferences.Get(strKey, string.Empty);
             }
         }
 
@@ -249,8 +244,7 @@ namespace PowerCompass.Helpers
                 strHTMLData = strHTMLData.Replace("&nbsp;", string.Empty);
                 // Takes the tenth line left after blank lines are removed; with fewer lines the
                 // result is empty text. Splitting on '\n' alone can keep a trailing '\r'.
-                string strFullData = strHTMLData.Trim().Split(new[] { '\n' })[9]?.ToString();
-                return strFullData;
+                return strHTMLData.Trim().Split(new[] { '\n' })[9];
             }
             catch (Exception ex) { CatchError(ex, "ExtractDeclinationDetails"); }
             return string.Empty;
@@ -262,7 +256,7 @@ namespace PowerCompass.Helpers
             {
                 // Matching is exact and case-sensitive. Unset or unknown values give decimal
                 // degrees to 6 places.
-                string strDataFormat = GetLocalSecureDataAsync("CoordinatesFormat").Result.ToString();
+                string strDataFormat = GetLocalSecureDataAsync("CoordinatesFormat").Result;
                 if (strDataFormat.Length == 0)
                 {
                     strDataFormat = "DD";
@@ -354,7 +348,7 @@ namespace PowerCompass.Helpers
                 // screen on.
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    string strDisplayLock = GetLocalSecureDataAsync("KeepScreenOn").Result.ToString();
+                    string strDisplayLock = GetLocalSecureDataAsync("KeepScreenOn").Result;
                     DeviceDisplay.KeepScreenOn = strDisplayLock.Length > 0 && strDisplayLock == "ON";
                 });
             }

@@ -16,7 +16,7 @@ namespace PowerCompass.Helpers
             var commFns = new CommonFunctions();
             try
             {
-                string strTheme = commFns.GetLocalSecureDataAsync("Theme").Result.ToString();
+                string strTheme = commFns.GetLocalSecureDataAsync("Theme").Result;
                 ResourceDictionary theme = strTheme == "Dark" ? (ResourceDictionary)new DarkTheme() : new LightTheme();
                 var merged = Application.Current.Resources.MergedDictionaries;
                 foreach (var old in merged.Where(d => d is LightTheme || d is DarkTheme).ToList())

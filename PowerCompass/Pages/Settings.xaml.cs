@@ -61,7 +61,7 @@ namespace PowerCompass.Pages
 
         string Stored(string strKey, string strDefault)
         {
-            string strValue = commFns.GetLocalSecureDataAsync(strKey).Result.ToString();
+            string strValue = commFns.GetLocalSecureDataAsync(strKey).Result;
             return strValue.Length > 0 ? strValue : strDefault;
         }
     }

@@ -482,7 +482,7 @@ namespace PowerCompass.ViewModel
                 // Z=40 gives 50.
                 double fieldStrength = Math.Sqrt(data.MagneticField.X * data.MagneticField.X
                                 + data.MagneticField.Y * data.MagneticField.Y
-                                + data.MagneticField.Z * data.MagneticField.Z); ;
+                                + data.MagneticField.Z * data.MagneticField.Z);
                 MagneticStrength = Math.Round(fieldStrength).ToString() + " μT";
                 // The field strength is divided by 100, so 50 μT gives 0.5. Nothing caps it, so
                 // fields above 100 μT give values above 1.0.
@@ -513,9 +513,9 @@ namespace PowerCompass.ViewModel
                         // they must be set before the background task below starts.
                         Latitude = position.Latitude.ToString(CultureInfo.InvariantCulture);
                         Longitude = position.Longitude.ToString(CultureInfo.InvariantCulture);
-                        Altitude = commFns.GetMetricUnit(position.Altitude).ToString();
-                        Speed = commFns.GetSpeedData(Math.Round(position.Speed, MidpointRounding.AwayFromZero)).ToString();
-                        Accuracy = commFns.GetMetricUnit(position.Accuracy).ToString();
+                        Altitude = commFns.GetMetricUnit(position.Altitude);
+                        Speed = commFns.GetSpeedData(Math.Round(position.Speed, MidpointRounding.AwayFromZero));
+                        Accuracy = commFns.GetMetricUnit(position.Accuracy);
                         // AddPin waits for the address lookup, so the pin carries this fix's address.
                         var _ = Task.Run(async () =>
                         {
@@ -523,7 +523,7 @@ namespace PowerCompass.ViewModel
                             AddPin();
                         });
                         // The coordinate format setting is read again on every update.
-                        CoordinateFormat = commFns.GetLocalSecureDataAsync("CoordinatesFormat").Result.ToString();
+                        CoordinateFormat = commFns.GetLocalSecureDataAsync("CoordinatesFormat").Result;
                     });
                 }
             }
@@ -588,16 +588,16 @@ namespace PowerCompass.ViewModel
                     LongitudeDisplay = coordinates[1].Trim();
                     Latitude = position.Latitude.ToString(CultureInfo.InvariantCulture);
                     Longitude = position.Longitude.ToString(CultureInfo.InvariantCulture);
-                    Altitude = commFns.GetMetricUnit(position.Altitude).ToString();
-                    Speed = commFns.GetSpeedData(Math.Round(position.Speed, MidpointRounding.AwayFromZero)).ToString();
-                    Accuracy = commFns.GetMetricUnit(position.Accuracy).ToString();
+                    Altitude = commFns.GetMetricUnit(position.Altitude);
+                    Speed = commFns.GetSpeedData(Math.Round(position.Speed, MidpointRounding.AwayFromZero));
+                    Accuracy = commFns.GetMetricUnit(position.Accuracy);
                     var _ = Task.Run(async () =>
                     {
                         await GetGeoCodeAddressAsync();
                         AddPin();
                     });
                     // The coordinate format setting is read again on every update.
-                    CoordinateFormat = commFns.GetLocalSecureDataAsync("CoordinatesFormat").Result.ToString();
+                    CoordinateFormat = commFns.GetLocalSecureDataAsync("CoordinatesFormat").Result;
                     
                     // The map is recentred on a quarter-mile radius on every update. The first fix
                     // from GetPositionAsync pins the location without moving the map.
