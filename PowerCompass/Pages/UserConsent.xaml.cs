@@ -42,7 +42,7 @@ namespace PowerCompass.Pages
             try
             {
                 // On other platforms Close does nothing and the page stays open.
-                if (Device.RuntimePlatform == "Android")
+                if (Device.RuntimePlatform == Device.Android)
                 {
                     System.Diagnostics.Process.GetCurrentProcess().Kill();
                 }
